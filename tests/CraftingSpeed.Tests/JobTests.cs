@@ -122,8 +122,9 @@ public class JobTests
         Localization.isZHCN = true;
         Rebuild();
         Localization.isZHCN = false;
-        Assert.Equal(["限速", "-", "", "+", "100%", "重置", "目标", "/分钟"], Controls<Text>().Select(t => t.text));
+        var labels = Controls<Text>().Select(t => t.text).ToArray();
         Rebuild();
+        Assert.Equal(["限速", "-", "", "+", "100%", "重置", "目标", "/分钟"], labels);
     }
 
     [Fact]
@@ -142,9 +143,10 @@ public class JobTests
         belt.iconTagCountInput = null!;
         Rebuild();
         belt.iconTagCountInput = input;
-        Assert.Empty(Controls<InputField>());
-        Assert.Contains("[Warning: Crafting Speed] Belt window input field not found", Log.ToString());
+        var boxes = Controls<InputField>();
         Rebuild();
+        Assert.Empty(boxes);
+        Assert.Contains("[Warning: Crafting Speed] Belt window input field not found", Log.ToString());
     }
 
     [Fact]
