@@ -315,7 +315,7 @@ internal static class AssemblerWindowUI
         }
 
         var w = __instance;
-        if (!TryGetAssembler(w, out var assembler, out var percent))
+        if (!TryGetAssembler(w, out var assembler, out var permille))
         {
             if (row.gameObject.activeSelf)
             {
@@ -330,15 +330,15 @@ internal static class AssemblerWindowUI
         }
         PlaceRow(w);
 
-        var limited = percent < 1000;
+        var limited = permille < 1000;
 
-        if (Mathf.RoundToInt(slider!.value) != percent)
+        if (Mathf.RoundToInt(slider!.value) != permille)
         {
             updatingFromGame = true;
-            slider.value = percent;
+            slider.value = permille;
             updatingFromGame = false;
         }
-        valueText!.text = SpeedLimit.Format(percent);
+        valueText!.text = SpeedLimit.Format(permille);
         valueText.color = limited ? LimitedColor : w.stateText.color;
         if (sliderFill != null)
         {
@@ -346,18 +346,18 @@ internal static class AssemblerWindowUI
         }
 
         // The game's own rate line assumes full speed, so it is recomputed with the limit applied.
-        var rate = DisplayedRate(w, ref assembler) * percent / 1000d;
+        var rate = DisplayedRate(w, ref assembler) * permille / 1000d;
         w.speedText.text = rate.ToString("0.0") + Localization.Translate("每分钟");
         w.speedText.color = limited ? LimitedColor : speedTextColor;
         // The current limit is repeated in the state line.
         if (limited)
         {
-            w.stateText.text = $"{w.stateText.text}  ·  {L("限速 ", "limited to ")}{SpeedLimit.Format(percent)}";
+            w.stateText.text = $"{w.stateText.text}  ·  {L("限速 ", "limited to ")}{SpeedLimit.Format(permille)}";
         }
 
         if (targetInput != null && !targetInput.isFocused)
         {
-            var target = FullRate(ref assembler) * percent / 1000d;
+            var target = FullRate(ref assembler) * permille / 1000d;
             targetInput.text = target > 0 ? target.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
         }
     }
@@ -461,14 +461,14 @@ internal static class AssemblerWindowUI
     private static void StepBy(int direction)
     {
         var w = UIRoot.instance?.uiGame?.assemblerWindow;
-        if (w == null || !TryGetAssembler(w, out _, out var percent))
+        if (w == null || !TryGetAssembler(w, out _, out var permille))
         {
             return;
         }
         var shift = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
         var ctrl = (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
         var step = shift ? BigStep : ctrl ? SmallStep : Step;
-        Apply(percent + direction * step);
+        Apply(permille + direction * step);
     }
 
     private static void OnTargetEntered(string text)
