@@ -127,7 +127,7 @@ internal static class AssemblerWindowUI
     {
         speedTextColor = window.speedText.color;
 
-        var inkStyle = window.incInfoGroup.GetComponentsInChildren<Text>(true).FirstOrDefault(t => t.name == "inc-label") ?? window.stateText;
+        var labelStyle = window.incInfoGroup.GetComponentsInChildren<Text>(true).FirstOrDefault(t => t.name == "inc-label") ?? window.stateText;
 
         var rowObject = new GameObject("crafting-speed-row", typeof(RectTransform));
         row = (RectTransform)rowObject.transform;
@@ -146,16 +146,16 @@ internal static class AssemblerWindowUI
         layout.childControlWidth = layout.childControlHeight = false;
         layout.childForceExpandWidth = layout.childForceExpandHeight = false;
 
-        MakeText(row, inkStyle, L("限速", "Limit"), 40f, TextAnchor.MiddleLeft);
+        MakeText(row, labelStyle, L("限速", "Limit"), 40f, TextAnchor.MiddleLeft);
         MakeButton(row, "-", ControlHeight, () => StepBy(-1));
         MakeSlider(row);
         MakeButton(row, "+", ControlHeight, () => StepBy(1));
-        valueText = MakeText(row, inkStyle, "100%", 46f, TextAnchor.MiddleCenter);
+        valueText = MakeText(row, labelStyle, "100%", 46f, TextAnchor.MiddleCenter);
         MakeButton(row, L("重置", "Reset"), 40f, () => Apply(1000));
         MakeSpacer(row, 8f);
-        MakeText(row, inkStyle, L("目标", "Target"), 32f, TextAnchor.MiddleRight);
+        MakeText(row, labelStyle, L("目标", "Target"), 32f, TextAnchor.MiddleRight);
         MakeTargetInput(row);
-        MakeText(row, inkStyle, L("/分钟", "/min"), 40f, TextAnchor.MiddleLeft);
+        MakeText(row, labelStyle, L("/分钟", "/min"), 40f, TextAnchor.MiddleLeft);
 
         rowObject.SetActive(false);
     }
