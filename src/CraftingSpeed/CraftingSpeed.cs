@@ -465,8 +465,8 @@ internal static class AssemblerWindowUI
         {
             return;
         }
-        var shift = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
-        var ctrl = (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
+        var shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+        var ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
         var step = shift ? BigStep : ctrl ? SmallStep : Step;
         Apply(permille + direction * step);
     }
